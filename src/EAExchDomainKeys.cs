@@ -42,8 +42,21 @@ namespace AlbeVex
                 new CategorizedMessageEventHandler(OnCategorizedMessageEvent);
         }
 
+        /// <summary>
+        /// Appends the entry to EAExchDomainKeys.log beside this assembly. A log that cannot be
+        /// opened is skipped.
+        /// </summary>
         public void WriteLog(string s)
         {
+            try
+            {
+                string folder = Path.GetDirectoryName(typeof(DKSigner).Assembly.Location);
+                FileStream fs = new FileStream(Path.Combine(folder, "EAExchDomainKeys.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                WriteLog(fs, s);
+                fs.Close();
+            }
+            catch
+            { }
         }
 
         /// <summary>
