@@ -199,10 +199,7 @@ namespace EAExchDomainKeysLib
                     canonBody.append("\r\n");
                 else if (v != '\r' && v != '\n')
                     canonBody.append(v);
-                if (v != '\r')
-                    cr = false;
-                else
-                    cr = true;
+                cr = (v == '\r');
             }
             TrimEmptyLines(canonBody);
             text.append(canonBody.ToString());
