@@ -177,6 +177,12 @@ namespace AlbeVex
                     bodyBuffer[1] = (byte)'\n';
                 }
                 hr = signer.HashDKBody((Object)bodyBuffer, 1);
+                if (hr != 0)
+                {
+                    logS += string.Format("Failed to HashDKBody\r\nQuit\r\n");
+                    WriteLog(logS);
+                    return;
+                }
                 string DKSignStr = signer.DKHeader;
                 string signStr = DKSignStr;
                 if (signer.DKIMSupport > 0)
@@ -194,7 +200,13 @@ namespace AlbeVex
                         bodyBuffer[0] = (byte)'\r';
                         bodyBuffer[1] = (byte)'\n';
                     }
-                    signer.HashDKIMBody((Object)bodyBuffer, 1);
+                    hr = signer.HashDKIMBody((Object)bodyBuffer, 1);
+                    if (hr != 0)
+                    {
+                        logS += string.Format("Failed to HashDKIMBody\r\nQuit\r\n");
+                        WriteLog(logS);
+                        return;
+                    }
                     string DKIMSignStr = signer.DKMHeader;
                     // An empty DKIM header means only the DomainKeys header is written. Otherwise
                     // the DKIM header is placed before the DomainKeys header.
