@@ -129,7 +129,7 @@ namespace AlbeVex
                 }
                 // p1 and h1 share the same byte array, so h1 - p1 is simply the index of the blank
                 // line that ends the header.
-                BufferPtr p1 = (BufferPtr)data;
+                BufferPtr p1 = data;
                 // The result points just past the line ending of the last header line, at the
                 // blank line. It is null when no blank line exists, and such messages are not
                 // signed.
@@ -152,7 +152,7 @@ namespace AlbeVex
 
                 // The header must be handed over before either body hash, because the body calls
                 // below depend on this call succeeding.
-                int hr = signer.BeginSign((Object)headerBuffer);
+                int hr = signer.BeginSign(headerBuffer);
                 if (hr != 0)
                 {
                     logS += string.Format("Failed to BeginSign\r\nQuit\r\n");
@@ -176,7 +176,7 @@ namespace AlbeVex
                     bodyBuffer[0] = (byte)'\r';
                     bodyBuffer[1] = (byte)'\n';
                 }
-                hr = signer.HashDKBody((Object)bodyBuffer, 1);
+                hr = signer.HashDKBody(bodyBuffer, 1);
                 if (hr != 0)
                 {
                     logS += string.Format("Failed to HashDKBody\r\nQuit\r\n");
@@ -200,7 +200,7 @@ namespace AlbeVex
                         bodyBuffer[0] = (byte)'\r';
                         bodyBuffer[1] = (byte)'\n';
                     }
-                    hr = signer.HashDKIMBody((Object)bodyBuffer, 1);
+                    hr = signer.HashDKIMBody(bodyBuffer, 1);
                     if (hr != 0)
                     {
                         logS += string.Format("Failed to HashDKIMBody\r\nQuit\r\n");
@@ -222,8 +222,8 @@ namespace AlbeVex
                 // The signature headers are expected to be 7-bit text, and any non-ASCII character
                 // would be written as '?'.
                 byte[] outStr = Encoding.ASCII.GetBytes(signStr);
-                stream.Write(outStr, 0, (int)outStr.Length);
-                stream.Write(data, 0, (int)data.Length);
+                stream.Write(outStr, 0, outStr.Length);
+                stream.Write(data, 0, data.Length);
                 stream.Close();
                 logS += string.Format("Signed\r\nQuit\r\n");
                 WriteLog(logS);
@@ -900,7 +900,7 @@ namespace AlbeVex
         /// <returns></returns>
         public static int strncmp(BufferPtr p1, string s, int count)
         {
-            BufferPtr p2 = (BufferPtr)Encoding.Default.GetBytes(s);
+            BufferPtr p2 = Encoding.Default.GetBytes(s);
             return strncmp(p1, p2, count);
         }
 
@@ -945,7 +945,7 @@ namespace AlbeVex
         /// <returns></returns>
         public static int strnicmp(BufferPtr p1, string s, int count)
         {
-            BufferPtr p2 = (BufferPtr)Encoding.Default.GetBytes(s);
+            BufferPtr p2 = Encoding.Default.GetBytes(s);
             return strnicmp(p1, p2, count);
         }
 
@@ -957,7 +957,7 @@ namespace AlbeVex
         /// <returns></returns>
         public static BufferPtr strstr(BufferPtr ptr, string find)
         {
-            BufferPtr tFind = (BufferPtr)Encoding.Default.GetBytes(find);
+            BufferPtr tFind = Encoding.Default.GetBytes(find);
             for (BufferPtr t = ptr.Copy(); !t.Eof; t++)
                 if (0 == BufferPtr.strncmp(t, tFind, tFind.Length))
                     return t;
