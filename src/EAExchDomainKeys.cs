@@ -76,7 +76,7 @@ namespace AlbeVex
                 // If this is a system message, don't waste our time.
                 if (e.MailItem.Message.IsSystemMessage)
                 {
-                    logS += "Is System Message\r\nQuit" + "\r\n";
+                    logS += "Is System Message\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -84,7 +84,7 @@ namespace AlbeVex
                 // Check the email message length.
                 if (e.MailItem.MimeStreamLength > 36700160)
                 {
-                    logS += "Big Message\r\nQuit" + "\r\n";
+                    logS += "Big Message\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -93,7 +93,7 @@ namespace AlbeVex
                 MailItem item = e.MailItem;
                 if (item.Message.TnefPart != null)
                 {
-                    logS += "MAPI Message\r\nQuit" + "\r\n";
+                    logS += "MAPI Message\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -123,7 +123,7 @@ namespace AlbeVex
                 byte[] data = _GetMailContent(e.MailItem, false);
                 if (data == null)
                 {
-                    logS += string.Format("Failed to get message data\r\nQuit\r\n", domain);
+                    logS += "Failed to get message data\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -139,7 +139,7 @@ namespace AlbeVex
                     headerLength = h1 - p1;
                 else
                 {
-                    logS += string.Format("Failed to get message header\r\nQuit\r\n", domain);
+                    logS += "Failed to get message header\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -155,7 +155,7 @@ namespace AlbeVex
                 int hr = signer.BeginSign(headerBuffer);
                 if (hr != 0)
                 {
-                    logS += string.Format("Failed to BeginSign\r\nQuit\r\n");
+                    logS += "Failed to BeginSign\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -179,7 +179,7 @@ namespace AlbeVex
                 hr = signer.HashDKBody(bodyBuffer, 1);
                 if (hr != 0)
                 {
-                    logS += string.Format("Failed to HashDKBody\r\nQuit\r\n");
+                    logS += "Failed to HashDKBody\r\nQuit\r\n";
                     WriteLog(logS);
                     return;
                 }
@@ -203,7 +203,7 @@ namespace AlbeVex
                     hr = signer.HashDKIMBody(bodyBuffer, 1);
                     if (hr != 0)
                     {
-                        logS += string.Format("Failed to HashDKIMBody\r\nQuit\r\n");
+                        logS += "Failed to HashDKIMBody\r\nQuit\r\n";
                         WriteLog(logS);
                         return;
                     }
@@ -225,7 +225,7 @@ namespace AlbeVex
                 stream.Write(outStr, 0, outStr.Length);
                 stream.Write(data, 0, data.Length);
                 stream.Close();
-                logS += string.Format("Signed\r\nQuit\r\n");
+                logS += "Signed\r\nQuit\r\n";
                 WriteLog(logS);
             }
             catch (Exception ex)
