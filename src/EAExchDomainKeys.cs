@@ -90,8 +90,7 @@ namespace AlbeVex
                 }
 
                 // MAPI encapsulated in MIME part, don't sign
-                MailItem item = e.MailItem;
-                if (item.Message.TnefPart != null)
+                if (e.MailItem.Message.TnefPart != null)
                 {
                     logS += "MAPI Message\r\nQuit\r\n";
                     WriteLog(logS);
@@ -143,12 +142,10 @@ namespace AlbeVex
                     WriteLog(logS);
                     return;
                 }
-                // size0 is the header including its final line ending but not the blank line. For
-                // example, with "A: b\r\n\r\nbody", size0 is 6.
-                int size0 = headerLength;
-                int size1 = data.Length;
-                byte[] headerBuffer = new byte[size0];
-                Buffer.BlockCopy(data, 0, headerBuffer, 0, size0);
+                // headerLength is the header including its final line ending but not the blank
+                // line. For example, with "A: b\r\n\r\nbody", headerLength is 6.
+                byte[] headerBuffer = new byte[headerLength];
+                Buffer.BlockCopy(data, 0, headerBuffer, 0, headerLength);
 
                 // The header must be handed over before either body hash, because the body calls
                 // below depend on this call succeeding.
@@ -163,10 +160,10 @@ namespace AlbeVex
                 // The DomainKeys body starts at the blank line, so it includes the separating
                 // CRLF.
                 byte[] bodyBuffer = null;
-                if (size1 > size0)
+                if (data.Length > headerLength)
                 {
-                    bodyBuffer = new byte[size1 - size0];
-                    Buffer.BlockCopy(data, size0, bodyBuffer, 0, bodyBuffer.Length);
+                    bodyBuffer = new byte[data.Length - headerLength];
+                    Buffer.BlockCopy(data, headerLength, bodyBuffer, 0, bodyBuffer.Length);
                 }
                 else
                 {
@@ -189,10 +186,10 @@ namespace AlbeVex
                 {
                     // The DKIM body skips the 2 bytes of the blank line, which assumes that line
                     // is CRLF. In the example above, the DKIM body is "body" starting at offset 8.
-                    if (size1 > size0 + 2)
+                    if (data.Length > headerLength + 2)
                     {
-                        bodyBuffer = new byte[size1 - (size0 + 2)];
-                        Buffer.BlockCopy(data, size0 + 2, bodyBuffer, 0, bodyBuffer.Length);
+                        bodyBuffer = new byte[data.Length - (headerLength + 2)];
+                        Buffer.BlockCopy(data, headerLength + 2, bodyBuffer, 0, bodyBuffer.Length);
                     }
                     else
                     {
