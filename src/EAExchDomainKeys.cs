@@ -624,20 +624,20 @@ namespace AlbeVex
         }
 
         /// <summary>
-        /// Searches backwards from the end down to the current position, inclusive. The loop
-        /// variable shadows the field, so this cursor is not moved.
+        /// Searches backwards from the end down to the current position, inclusive. This cursor is
+        /// not moved.
         /// </summary>
         public BufferPtr LastIndexOf(byte v)
         {
             BufferPtr ptr = null;
 
             int size = m_buffer.Length;
-            for (int m_index = size - 1; m_index >= this.m_index; --m_index)
+            for (int i = size - 1; i >= m_index; --i)
             {
-                if (m_buffer[m_index] == v)
+                if (m_buffer[i] == v)
                 {
                     ptr = new BufferPtr();
-                    ptr.m_index = m_index;
+                    ptr.m_index = i;
                     ptr.m_buffer = m_buffer;
                     break;
                 }
@@ -656,12 +656,12 @@ namespace AlbeVex
             BufferPtr ptr = null;
 
             int size = m_buffer.Length;
-            for (int m_index = this.m_index; m_index < size; ++m_index)
+            for (int i = m_index; i < size; ++i)
             {
-                if (m_buffer[m_index] == v)
+                if (m_buffer[i] == v)
                 {
                     ptr = new BufferPtr();
-                    ptr.m_index = m_index;
+                    ptr.m_index = i;
                     ptr.m_buffer = m_buffer;
                     break;
                 }
